@@ -459,6 +459,8 @@ namespace TOMBRAIDER_O.L.D
 
         private void Form1_Load(object? sender, EventArgs e)
         {
+            // Mono raises Load again when ShowInTaskbar recreates the handle: the game starts once.
+            if (jeu != null) return;
             // Look for TOMB4.exe in the application StartupPath
             string exePath;
             try
