@@ -1,0 +1,128 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
+using System.Threading;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>The wrapper and Setup started as run.sh starts them, from a copy of game/, on the X display.</summary>
+    public class WrapperTests
+    {
+        [Fact]
+        public void Wrapper_plays_the_movies_around_the_game_and_closes_with_it()
+        {
+            var folder = CopyOfGame();
+            var output = new List<string>();
+            using (var wrapper = Support.StartMono(folder, "TOMBRAIDER_O.L.D.exe"))
+            {
+                wrapper.OutputDataReceived += (s, e) => { lock (output) if (e.Data != null) output.Add(e.Data); };
+                wrapper.BeginOutputReadLine();
+                Func<string[]> log = () => Support.LogLines(folder);
+                int last = -1;
+                void InOrder(string text, int timeoutMs = 30000)
+                {
+                    int at = Support.WaitFor(() => log().Skip(last + 1).ToArray(), text, timeoutMs) + last + 1;
+                    last = at;
+                }
+
+                InOrder("=== Wrapper log started: ");
+                InOrder("MainWindow: playing mandatory startup FMV");
+                InOrder("FmvLauncher: mpv demarre PID=");
+                InOrder("MainWindow: startup FMV finished (pre-game).");
+                InOrder("MainWindow: game process started (PID=");
+                int gamePid = int.Parse(Regex.Match(log()[last], @"PID=(\d+)").Groups[1].Value);
+                InOrder("AttendreFenetreDuJeu - chosen:");
+                InOrder("game window style set to borderless popup (0x90000000).");
+                InOrder("MainWindow: game window centered at (240,60), size 800x600.");
+                InOrder("MainWindow: game window title set to 'TOMB RAIDER - O.L.D'.");
+                Support.WaitFor(log, "MainWindow: barre noire affichee.");
+
+                // The game reads its movie: detected once, game muted, mpv plays it, the game's movie
+                // window is closed, the game gets the focus and ESC, is unmuted, and the monitor restarts.
+                InOrder(@"[ETW] FMV détecté : .\engine/FMVs/intro.avi");
+                InOrder($"MainWindow: muted game PID {gamePid} on FMV detection.");
+                InOrder("FmvLauncher: mpv demarre PID=");
+                InOrder("FmvLauncher: mpv termine");
+                InOrder("title='ActiveMovie Window'");
+                InOrder("FmvLauncher: closed secondary game windows after playback.");
+                InOrder($"FmvLauncher: forced focus to game hWnd=");
+                InOrder("FmvLauncher: sent WM_KEYDOWN+WM_KEYUP ESC");
+                InOrder($"FmvLauncher: unmuted game PID {gamePid} after mpv closed.");
+                Support.WaitFor(log, "RestoreGameWindowAfterFmv: fullscreen re-enforced");
+                InOrder("FmvFileMonitor: Restart completed.");
+                Support.WaitFor(() => { lock (output) return output.ToArray(); }, "TOMB4: ESC received");
+                Assert.Contains("TOMB4: movie window closed", output);
+
+                Process.GetProcessById(gamePid).Kill();
+                InOrder($"MainWindow: game process exited (PID=");
+                InOrder("MainWindow: closing (reason=");
+                Assert.True(wrapper.WaitForExit(20000), "the wrapper did not end with the game");
+                Assert.Single(log(), l => l.Contains("MainWindow: game process started"));
+                Assert.Single(log(), l => l.Contains("[ETW] FMV détecté"));
+                Assert.Contains(log(), l => l.Contains("BlackBarForm: fermee."));
+            }
+        }
+
+        [Fact]
+        public void Wrapper_without_the_game_shows_the_error_box_and_ends()
+        {
+            var folder = CopyOfGame();
+            Directory.Delete(Path.Combine(folder, "engine"), true);
+            using (var wrapper = Support.StartMono(folder, "TOMBRAIDER_O.L.D.exe"))
+            {
+                string box = "";
+                var sw = Stopwatch.StartNew();
+                while (box == "" && sw.ElapsedMilliseconds < 30000)
+                {
+                    Thread.Sleep(200);
+                    box = Support.Run("xdotool", "search --name \"^Jeu introuvable$\"").Trim();
+                }
+                Assert.NotEqual("", box);
+                Assert.False(wrapper.HasExited);
+
+                // ESC sent to the focused box (xdotool sends it with XSendEvent).
+                Support.Run("xdotool", $"windowfocus {box} key --window {box} Escape");
+                Assert.True(wrapper.WaitForExit(15000), "the wrapper did not end after the box");
+                Assert.DoesNotContain(Support.LogLines(folder), l => l.Contains("game process started"));
+            }
+        }
+
+        [Fact]
+        public void Setup_starts_the_engine_with_setup_or_ends_silently_without_it()
+        {
+            var folder = Support.TempFolder();
+            File.Copy(Path.Combine(Support.GameFolder, "Setup.exe"), Path.Combine(folder, "Setup.exe"));
+            using (var setup = Support.StartMono(folder, "Setup.exe"))
+            {
+                Assert.True(setup.WaitForExit(10000));
+                Assert.Equal(0, setup.ExitCode);
+                Assert.Equal("", setup.StandardOutput.ReadToEnd());
+            }
+
+            Directory.CreateDirectory(Path.Combine(folder, "engine"));
+            File.Copy(Path.Combine(Support.GameFolder, "engine", "tomb4.exe"), Path.Combine(folder, "engine", "tomb4.exe"));
+            using (var setup = Support.StartMono(folder, "Setup.exe"))
+            {
+                var line = setup.StandardOutput.ReadLine();
+                var started = Regex.Match(line ?? "", @"^TOMB4: started PID=(\d+) args='(.*)' dir='(.*)'$");
+                Assert.True(started.Success, line);
+                Process.GetProcessById(int.Parse(started.Groups[1].Value)).Kill();
+                Assert.Equal("-setup", started.Groups[2].Value);
+                Assert.Equal(Path.Combine(folder, "engine"), started.Groups[3].Value.TrimEnd('/'));
+            }
+        }
+
+        private static string CopyOfGame()
+        {
+            var folder = Path.Combine(Support.TempFolder(), "game");
+            Support.Run("cp", $"-a \"{Support.GameFolder}\" \"{folder}\"");
+            var logs = Path.Combine(folder, "logs");
+            if (Directory.Exists(logs)) Directory.Delete(logs, true);
+            return folder;
+        }
+    }
+}
