@@ -5,6 +5,8 @@ using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using System.Threading;
+using System.Windows.Forms;
+using TOMBRAIDER_O.L.D;
 using Xunit;
 
 namespace Tests
@@ -40,6 +42,7 @@ namespace Tests
                 InOrder("MainWindow: game window centered at (240,60), size 800x600.");
                 InOrder("MainWindow: game window title set to 'TOMB RAIDER - O.L.D'.");
                 Support.WaitFor(log, "MainWindow: barre noire affichee.");
+                Support.WaitFor(log, $"MainWindow: cursor enforcer started for game PID {gamePid}");
 
                 // The game reads its movie: detected once, game muted, mpv plays it, the game's movie
                 // window is closed, the game gets the focus and ESC, is unmuted, and the monitor restarts.
@@ -59,6 +62,7 @@ namespace Tests
 
                 Process.GetProcessById(gamePid).Kill();
                 InOrder($"MainWindow: game process exited (PID=");
+                InOrder("MainWindow: cursor enforcer stopping.");
                 InOrder("MainWindow: closing (reason=");
                 Assert.True(wrapper.WaitForExit(20000), "the wrapper did not end with the game");
                 Assert.Single(log(), l => l.Contains("MainWindow: game process started"));
@@ -68,8 +72,9 @@ namespace Tests
         }
 
         [Fact]
-        public void Wrapper_without_the_game_shows_the_error_box_and_ends()
+        public void Wrapper_without_a_startable_game_shows_its_error_box_and_ends()
         {
+            // No TOMB4.exe at all: the box titled "Jeu introuvable", before anything starts.
             var folder = CopyOfGame();
             Directory.Delete(Path.Combine(folder, "engine"), true);
             using (var wrapper = Support.StartMono(folder, "TOMBRAIDER_O.L.D.exe"))
@@ -89,7 +94,35 @@ namespace Tests
                 Assert.True(wrapper.WaitForExit(15000), "the wrapper did not end after the box");
                 Assert.DoesNotContain(Support.LogLines(folder), l => l.Contains("game process started"));
             }
+
+            // A TOMB4.exe that cannot be started: the "Impossible de démarrer le jeu" box.
+            folder = CopyOfGame();
+            File.Delete(Path.Combine(folder, "FMVs", "startup.avi"));
+            File.Delete(Path.Combine(folder, "engine", "tomb4.exe"));
+            File.WriteAllText(Path.Combine(folder, "engine", "TOMB4.exe"), "not a program");
+            using (var wrapper = Support.StartMono(folder, "TOMBRAIDER_O.L.D.exe"))
+            {
+                Support.WaitFor(() => Support.LogLines(folder), "Start jeu: System.ComponentModel.Win32Exception");
+                Thread.Sleep(1000);
+                Assert.False(wrapper.HasExited);
+                Support.Run("xdotool", "key Escape");
+                Assert.True(wrapper.WaitForExit(15000), "the wrapper did not end after the box");
+                Assert.DoesNotContain(Support.LogLines(folder), l => l.Contains("AttendreFenetreDuJeu"));
+            }
         }
+
+        [Fact]
+        public void Loading_screen_shows_the_second_attempt_text_in_retry_mode()
+        {
+            using (var loading = new LoadingForm())
+            {
+                Assert.Equal(new[] { "Lancement en cours...", "Launching..." }, Labels(loading));
+                loading.SetRetryMode();
+                Assert.Equal(new[] { "Deuxième tentative de lancement en cours...", "Second launch attempt in progress..." }, Labels(loading));
+            }
+        }
+
+        private static string[] Labels(Form form) => form.Controls.OfType<Label>().Select(l => l.Text).ToArray();
 
         [Fact]
         public void Setup_starts_the_engine_with_setup_or_ends_silently_without_it()

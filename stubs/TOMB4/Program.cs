@@ -71,6 +71,10 @@ internal sealed class GameForm : Form
             new Thread(PlayMovies) { IsBackground = true }.Start();
         };
         timer.Start();
+        // Like an engine, it draws its frame again and again.
+        var frames = new System.Windows.Forms.Timer { Interval = 200 };
+        frames.Tick += (s, e) => Invalidate();
+        frames.Start();
     }
 
     private void PlayMovies()

@@ -35,6 +35,7 @@ typedef BOOL (*EnumWindowsProc)(HWND, intptr_t);
 #define HWND_TOP 0
 #define HWND_BOTTOM 1
 #define HWND_TOPMOST (-1)
+#define HWND_NOTTOPMOST (-2)
 #define SW_HIDE 0
 #define WM_CLOSE 0x0010
 #define WM_KEYDOWN 0x0100
@@ -259,6 +260,40 @@ BOOL GetWindowRect(HWND h, RECT *r)
     return ok;
 }
 
+/* The topmost band: windows set HWND_TOPMOST carry a property and stay above the others. */
+static int topmost(Window w)
+{
+    Atom type;
+    int format;
+    unsigned long n, after;
+    unsigned char *data = NULL;
+    int r = XGetWindowProperty(dpy, w, XInternAtom(dpy, "_WIN32_TOPMOST", False), 0, 1, False, XA_CARDINAL,
+                               &type, &format, &n, &after, &data) == Success && data && n;
+    if (data) XFree(data);
+    return r;
+}
+
+static void set_topmost(Window w, int on)
+{
+    unsigned long one = 1;
+    if (on) XChangeProperty(dpy, w, XInternAtom(dpy, "_WIN32_TOPMOST", False), XA_CARDINAL, 32, PropModeReplace,
+                            (unsigned char *)&one, 1);
+    else XDeleteProperty(dpy, w, XInternAtom(dpy, "_WIN32_TOPMOST", False));
+}
+
+/* Raises w to the top of its band: a window that is not topmost stays below the topmost ones. */
+static void raise_in_band(Window w)
+{
+    unsigned int n, i;
+    Window *list;
+    XRaiseWindow(dpy, w);
+    if (topmost(w)) return;
+    list = toplevels(&n);
+    for (i = n; i-- > 0;)
+        if (list[i] != w && topmost(list[i])) XRaiseWindow(dpy, list[i]);
+    free(list);
+}
+
 BOOL SetWindowPos(HWND h, HWND after, int x, int y, int cx, int cy, unsigned int flags)
 {
     Window w;
@@ -270,8 +305,10 @@ BOOL SetWindowPos(HWND h, HWND after, int x, int y, int cx, int cy, unsigned int
         else if (!(flags & SWP_NOSIZE) && cx > 0 && cy > 0) XResizeWindow(dpy, w, cx, cy);
         if (flags & SWP_SHOWWINDOW) XMapWindow(dpy, w);
         if (!(flags & SWP_NOZORDER)) {
-            if (after == HWND_TOP || after == HWND_TOPMOST) XRaiseWindow(dpy, w);
-            else if (after == HWND_BOTTOM) XLowerWindow(dpy, w);
+            if (after == HWND_TOPMOST) set_topmost(w, 1);
+            if (after == HWND_TOP || after == HWND_TOPMOST) raise_in_band(w);
+            else if (after == HWND_NOTTOPMOST && topmost(w)) { set_topmost(w, 0); raise_in_band(w); }
+            else if (after == HWND_BOTTOM) { set_topmost(w, 0); XLowerWindow(dpy, w); }
         }
     }
     leave();
@@ -343,7 +380,7 @@ static BOOL activate(HWND h)
     if (!h || !enter()) return 0;
     w = toplevel(h);
     if (w) {
-        XRaiseWindow(dpy, w);
+        raise_in_band(w);
         /* Reverting to PointerRoot (not the root window) keeps the next focus change "nonlinear",
            the only kind that Mono takes as its form being focused. */
         if (viewable(w)) XSetInputFocus(dpy, w, RevertToPointerRoot, CurrentTime);
