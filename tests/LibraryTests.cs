@@ -77,8 +77,8 @@ namespace Tests
             Assert.Equal("========================================", text[0]);
             Assert.StartsWith("=== Wrapper log started: ", text[1]);
             Assert.Equal("========================================", text[2]);
-            // Two Writes share one prefix; the WriteLine that ends them adds its own.
-            Assert.Contains(lines, l => prefix.Matches(l).Count == 1 && l.Contains("part one, part two"));
+            // Two Writes in a row share one prefix.
+            Assert.Contains(text, l => l.StartsWith("part one, part two"));
             Assert.Equal("last line", text.Last());
         }
     }
