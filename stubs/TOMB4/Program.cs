@@ -45,7 +45,8 @@ internal sealed class GameForm : Form
         object window = null;
         using (var key = Registry.CurrentUser.OpenSubKey(@"Software\Core Design\Tomb Raider Level Editor\System"))
             window = key?.GetValue("Window");
-        if (window is int w && w == 1)
+        bool windowed = window is int w && w == 1;
+        if (windowed)
         {
             StartPosition = FormStartPosition.Manual;
             Location = new System.Drawing.Point(0, 0);
@@ -55,7 +56,7 @@ internal sealed class GameForm : Form
         {
             WindowState = FormWindowState.Maximized;
         }
-        Program.Say($"window mode: {(window is int v && v == 1 ? "800x600" : "maximised")}");
+        Program.Say($"window mode: {(windowed ? "800x600" : "maximised")}");
 
         KeyDown += (s, e) =>
         {
@@ -71,7 +72,7 @@ internal sealed class GameForm : Form
             new Thread(PlayMovies) { IsBackground = true }.Start();
         };
         timer.Start();
-        // Like an engine, it draws its frame again and again.
+        // Like an engine, it draws its frame again and again (Mono misses some exposures here).
         var frames = new System.Windows.Forms.Timer { Interval = 200 };
         frames.Tick += (s, e) => Invalidate();
         frames.Start();
