@@ -99,6 +99,25 @@ static void copy_out(char *buf, int max, const char *s)
     buf[max - 1] = 0;
 }
 
+/* A 32-bit property of ours (style, topmost flag); returns 0 when the window has none. */
+static int get_cardinal(Window w, const char *name, unsigned long *value)
+{
+    Atom type;
+    int format;
+    unsigned long n, after;
+    unsigned char *data = NULL;
+    int found = XGetWindowProperty(dpy, w, XInternAtom(dpy, name, False), 0, 1, False, XA_CARDINAL,
+                                   &type, &format, &n, &after, &data) == Success && data && n;
+    if (found) *value = *(unsigned long *)data;
+    if (data) XFree(data);
+    return found;
+}
+
+static void set_cardinal(Window w, const char *name, unsigned long value)
+{
+    XChangeProperty(dpy, w, XInternAtom(dpy, name, False), XA_CARDINAL, 32, PropModeReplace, (unsigned char *)&value, 1);
+}
+
 static char *window_name(Window w)
 {
     Atom utf8 = XInternAtom(dpy, "UTF8_STRING", False), type;
@@ -185,17 +204,20 @@ uint32_t GetWindowThreadProcessId(HWND h, uint32_t *pid)
     return (uint32_t)found; /* X has no threads: the PID stands as the (non-zero) thread id */
 }
 
-int GetWindowText(HWND h, char *buf, int max)
+/* Copies a string read from the top-level window of h (window_name or class_name) into buf. */
+static int read_text(HWND h, char *buf, int max, char *(*read)(Window))
 {
-    char *name;
+    char *text;
     copy_out(buf, max, "");
     if (!h || !enter()) return 0;
-    name = window_name(toplevel(h));
+    text = read(toplevel(h));
     leave();
-    copy_out(buf, max, name);
-    free(name);
+    copy_out(buf, max, text);
+    free(text);
     return buf ? (int)strlen(buf) : 0;
 }
+
+int GetWindowText(HWND h, char *buf, int max) { return read_text(h, buf, max, window_name); }
 
 BOOL SetWindowText(HWND h, const char *text)
 {
@@ -211,17 +233,7 @@ BOOL SetWindowText(HWND h, const char *text)
     return w != 0;
 }
 
-int GetClassName(HWND h, char *buf, int max)
-{
-    char *cls;
-    copy_out(buf, max, "");
-    if (!h || !enter()) return 0;
-    cls = class_name(toplevel(h));
-    leave();
-    copy_out(buf, max, cls);
-    free(cls);
-    return buf ? (int)strlen(buf) : 0;
-}
+int GetClassName(HWND h, char *buf, int max) { return read_text(h, buf, max, class_name); }
 
 HWND FindWindow(const char *cls, const char *title)
 {
@@ -263,21 +275,13 @@ BOOL GetWindowRect(HWND h, RECT *r)
 /* The topmost band: windows set HWND_TOPMOST carry a property and stay above the others. */
 static int topmost(Window w)
 {
-    Atom type;
-    int format;
-    unsigned long n, after;
-    unsigned char *data = NULL;
-    int r = XGetWindowProperty(dpy, w, XInternAtom(dpy, "_WIN32_TOPMOST", False), 0, 1, False, XA_CARDINAL,
-                               &type, &format, &n, &after, &data) == Success && data && n;
-    if (data) XFree(data);
-    return r;
+    unsigned long on;
+    return get_cardinal(w, "_WIN32_TOPMOST", &on);
 }
 
 static void set_topmost(Window w, int on)
 {
-    unsigned long one = 1;
-    if (on) XChangeProperty(dpy, w, XInternAtom(dpy, "_WIN32_TOPMOST", False), XA_CARDINAL, 32, PropModeReplace,
-                            (unsigned char *)&one, 1);
+    if (on) set_cardinal(w, "_WIN32_TOPMOST", 1);
     else XDeleteProperty(dpy, w, XInternAtom(dpy, "_WIN32_TOPMOST", False));
 }
 
@@ -344,19 +348,14 @@ int GetSystemMetrics(int index)
 intptr_t GetWindowLongPtr(HWND h, int index)
 {
     Window w;
-    Atom type;
-    int format;
-    unsigned long n, after;
-    unsigned char *data = NULL;
+    unsigned long value;
     intptr_t style = 0;
     if (!h || index != GWL_STYLE || !enter()) return 0;
     w = toplevel(h);
-    if (w && XGetWindowProperty(dpy, w, XInternAtom(dpy, "_WIN32_STYLE", False), 0, 1, False, XA_CARDINAL,
-                                &type, &format, &n, &after, &data) == Success && data && n)
-        style = (intptr_t)(uint32_t)*(unsigned long *)data;
+    if (w && get_cardinal(w, "_WIN32_STYLE", &value))
+        style = (intptr_t)(uint32_t)value;
     else if (w)
         style = WS_OVERLAPPEDWINDOW | (viewable(w) ? WS_VISIBLE : 0);
-    if (data) XFree(data);
     leave();
     return style;
 }
@@ -364,12 +363,10 @@ intptr_t GetWindowLongPtr(HWND h, int index)
 intptr_t SetWindowLongPtr(HWND h, int index, intptr_t value)
 {
     intptr_t previous = GetWindowLongPtr(h, index);
-    unsigned long v = (uint32_t)value;
     Window w;
     if (!h || index != GWL_STYLE || !enter()) return 0;
     w = toplevel(h);
-    if (w) XChangeProperty(dpy, w, XInternAtom(dpy, "_WIN32_STYLE", False), XA_CARDINAL, 32, PropModeReplace,
-                           (unsigned char *)&v, 1);
+    if (w) set_cardinal(w, "_WIN32_STYLE", (uint32_t)value);
     leave();
     return previous;
 }
