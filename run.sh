@@ -3,6 +3,7 @@
 # display: on a headless machine, xvfb-run -a -s "-screen 0 1280x720x24" ./run.sh
 set -e
 cd "$(dirname "$0")"
+if [ "$1" != setup ] && [ "$(id -u)" != 0 ]; then echo "run.sh: run the wrapper as root (Mono cannot elevate it)." >&2; exit 1; fi
 ./build.sh
 . ./pulse.sh
 cd game

@@ -73,6 +73,15 @@ namespace Tests
             return Process.Start(psi);
         }
 
+        /// <summary>Whether the window whose xwininfo line holds upper stands above the one holding lower.</summary>
+        public static bool StandsAbove(string upper, string lower)
+        {
+            var windows = Run("xwininfo", "-root -children").Split('\n').ToList(); // topmost first
+            int up = windows.FindIndex(l => l.Contains(upper)), low = windows.FindIndex(l => l.Contains(lower));
+            Assert.True(up >= 0 && low >= 0, string.Join("\n", windows));
+            return up < low;
+        }
+
         /// <summary>Waits until a line holding text appears in the read lines; returns its index.</summary>
         public static int WaitFor(Func<string[]> lines, string text, int timeoutMs = 30000)
         {

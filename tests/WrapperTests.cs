@@ -41,6 +41,8 @@ namespace Tests
                 InOrder("game window style set to borderless popup (0x90000000).");
                 InOrder("MainWindow: game window centered at (240,60), size 800x600.");
                 InOrder("MainWindow: game window title set to 'TOMB RAIDER - O.L.D'.");
+                Thread.Sleep(1500);
+                Assert.True(Support.StandsAbove(GameTitle, WrapperTitle), "the backdrop covers the game");
                 Support.WaitFor(log, "MainWindow: barre noire affichee.");
                 Support.WaitFor(log, $"MainWindow: cursor enforcer started for game PID {gamePid}");
 
@@ -109,11 +111,43 @@ namespace Tests
                 Assert.True(wrapper.WaitForExit(15000), "the wrapper did not end after the box");
                 Assert.DoesNotContain(Support.LogLines(folder), l => l.Contains("AttendreFenetreDuJeu"));
             }
+
+            // A game that ends at once: the wrapper ends with it, every time. When its box is shown
+            // before the game's exit is seen, Mono keeps the box, and the wrapper, until it is answered.
+            File.WriteAllText(Path.Combine(folder, "engine", "TOMB4.exe"), "#!/bin/sh\nexit 3\n");
+            Support.Run("chmod", $"+x {folder}/engine/TOMB4.exe");
+            for (int i = 0; i < 5; i++)
+            {
+                using (var wrapper = Support.StartMono(folder, "TOMBRAIDER_O.L.D.exe"))
+                {
+                    var sw = Stopwatch.StartNew();
+                    while (!wrapper.WaitForExit(500) && sw.ElapsedMilliseconds < 10000)
+                        Support.Run("xdotool", "search --name \"^Erreur au lancement du jeu$\" windowfocus %1 key --window %1 Escape");
+                    Assert.True(wrapper.HasExited, $"start {i + 1}: the wrapper did not end with the game");
+                }
+            }
         }
 
         [Fact]
-        public void Loading_screen_shows_the_second_attempt_text_in_retry_mode()
+        public void Loading_screen_stands_over_the_backdrop_and_shows_the_second_attempt_text_in_retry_mode()
         {
+            // A game that opens no window: the loading screen is shown over the backdrop meanwhile.
+            var folder = CopyOfGame();
+            File.Delete(Path.Combine(folder, "FMVs", "startup.avi"));
+            File.Delete(Path.Combine(folder, "engine", "tomb4.exe"));
+            File.WriteAllText(Path.Combine(folder, "engine", "TOMB4.exe"), "#!/bin/sh\nexec sleep 40\n");
+            Support.Run("chmod", $"+x {folder}/engine/TOMB4.exe");
+            using (var wrapper = Support.StartMono(folder, "TOMBRAIDER_O.L.D.exe"))
+            {
+                int started = Support.WaitFor(() => Support.LogLines(folder), "MainWindow: game process started (PID=");
+                var game = Process.GetProcessById(int.Parse(Regex.Match(Support.LogLines(folder)[started], @"PID=(\d+)").Groups[1].Value));
+                Thread.Sleep(3000);
+                bool loadingOnTop = Support.StandsAbove(LoadingSize, WrapperTitle);
+                wrapper.Kill();
+                game.Kill();
+                Assert.True(loadingOnTop, "the backdrop covers the loading screen");
+            }
+
             using (var loading = new LoadingForm())
             {
                 Assert.Equal(new[] { "Lancement en cours...", "Launching..." }, Labels(loading));
@@ -121,6 +155,8 @@ namespace Tests
                 Assert.Equal(new[] { "Deuxième tentative de lancement en cours...", "Second launch attempt in progress..." }, Labels(loading));
             }
         }
+
+        private const string GameTitle = "\"TOMB RAIDER - O.L.D\"", WrapperTitle = "\"Tomb Raider - OLD\"", LoadingSize = " 700x380+";
 
         private static string[] Labels(Form form) => form.Controls.OfType<Label>().Select(l => l.Text).ToArray();
 

@@ -313,20 +313,9 @@ namespace TOMBRAIDER_O.L.D
                     }
                 });
 
-                _ = Task.Run(async () =>
-                {
-                    try
-                    {
-                        // The 20 ms delay lets the posted Show and Refresh run first.
-                        // SetWrapperTopMost itself posts to the UI thread.
-                        await Task.Delay(20).ConfigureAwait(false);
-                        SetWrapperTopMost(true);
-                    }
-                    catch (Exception ex)
-                    {
-                        Trace.WriteLine($"ShowWrapperAfterStartupFmv (SetWrapperTopMost) failed: {ex}");
-                    }
-                });
+                // Show and Refresh have already run in the Invoke above, and SetWrapperTopMost
+                // posts to the UI thread, so the order is kept without a delay.
+                SetWrapperTopMost(true);
             }
             catch (Exception ex)
             {
@@ -342,7 +331,7 @@ namespace TOMBRAIDER_O.L.D
         {
             if (IsHandleCreated && !IsDisposed)
             {
-                try { BeginInvoke(d); } catch (Exception ex) { Trace.WriteLine($"SafeBeginInvoke: {ex}"); }
+                try { BeginInvoke(new MethodInvoker(() => { if (!IsDisposed) d(); })); } catch (Exception ex) { Trace.WriteLine($"SafeBeginInvoke: {ex}"); }
             }
         }
 
