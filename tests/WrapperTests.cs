@@ -36,7 +36,7 @@ namespace Tests
                 InOrder("FmvLauncher: mpv demarre PID=");
                 InOrder("MainWindow: startup FMV finished (pre-game).");
                 InOrder("MainWindow: game process started (PID=");
-                int gamePid = int.Parse(Regex.Match(log()[last], @"PID=(\d+)").Groups[1].Value);
+                int gamePid = Pid(log()[last]);
                 InOrder("AttendreFenetreDuJeu - chosen:");
                 InOrder("game window style set to borderless popup (0x90000000).");
                 InOrder("MainWindow: game window centered at (240,60), size 800x600.");
@@ -114,8 +114,7 @@ namespace Tests
 
             // A game that ends at once: the wrapper ends with it, every time. When its box is shown
             // before the game's exit is seen, Mono keeps the box, and the wrapper, until it is answered.
-            File.WriteAllText(Path.Combine(folder, "engine", "TOMB4.exe"), "#!/bin/sh\nexit 3\n");
-            Support.Run("chmod", $"+x {folder}/engine/TOMB4.exe");
+            ScriptGame(folder, "exit 3");
             for (int i = 0; i < 5; i++)
             {
                 using (var wrapper = Support.StartMono(folder, "TOMBRAIDER_O.L.D.exe"))
@@ -135,12 +134,11 @@ namespace Tests
             var folder = CopyOfGame();
             File.Delete(Path.Combine(folder, "FMVs", "startup.avi"));
             File.Delete(Path.Combine(folder, "engine", "tomb4.exe"));
-            File.WriteAllText(Path.Combine(folder, "engine", "TOMB4.exe"), "#!/bin/sh\nexec sleep 40\n");
-            Support.Run("chmod", $"+x {folder}/engine/TOMB4.exe");
+            ScriptGame(folder, "exec sleep 40");
             using (var wrapper = Support.StartMono(folder, "TOMBRAIDER_O.L.D.exe"))
             {
                 int started = Support.WaitFor(() => Support.LogLines(folder), "MainWindow: game process started (PID=");
-                var game = Process.GetProcessById(int.Parse(Regex.Match(Support.LogLines(folder)[started], @"PID=(\d+)").Groups[1].Value));
+                var game = Process.GetProcessById(Pid(Support.LogLines(folder)[started]));
                 Thread.Sleep(3000);
                 bool loadingOnTop = Support.StandsAbove(LoadingSize, WrapperTitle);
                 wrapper.Kill();
@@ -184,6 +182,15 @@ namespace Tests
                 Assert.Equal(Path.Combine(folder, "engine"), started.Groups[3].Value.TrimEnd('/'));
             }
         }
+
+        /// <summary>Puts a shell script in place of the game's TOMB4.exe.</summary>
+        private static void ScriptGame(string folder, string script)
+        {
+            File.WriteAllText(Path.Combine(folder, "engine", "TOMB4.exe"), "#!/bin/sh\n" + script + "\n");
+            Support.Run("chmod", $"+x {folder}/engine/TOMB4.exe");
+        }
+
+        private static int Pid(string logLine) => int.Parse(Regex.Match(logLine, @"PID=(\d+)").Groups[1].Value);
 
         private static string CopyOfGame()
         {
