@@ -15,7 +15,7 @@ namespace NAudio.CoreAudioApi
 
     public enum AudioSessionState { AudioSessionStateInactive, AudioSessionStateActive, AudioSessionStateExpired }
 
-    public class MMDeviceEnumerator
+    public class MMDeviceEnumerator : IDisposable
     {
         /// <summary>Throws when no PulseAudio server answers, as NAudio does without a device.</summary>
         public MMDevice GetDefaultAudioEndpoint(DataFlow dataFlow, Role role)
@@ -26,6 +26,8 @@ namespace NAudio.CoreAudioApi
             if (index == null) throw new InvalidOperationException($"default sink '{name}' not listed");
             return new MMDevice(index);
         }
+
+        public void Dispose() { }
     }
 
     public class MMDevice : IDisposable

@@ -404,6 +404,7 @@ HWND GetForegroundWindow(void)
 
 BOOL AttachThreadInput(uint32_t from, uint32_t to, BOOL attach) { return 1; } /* one input queue on X */
 BOOL SetProcessDPIAware(void) { return 1; }
+BOOL SetLayeredWindowAttributes(HWND h, uint32_t key, unsigned char alpha, uint32_t flags) { return h != 0; } /* no compositor: opaque */
 
 static BOOL send_key(Window w, int press, KeySym sym)
 {

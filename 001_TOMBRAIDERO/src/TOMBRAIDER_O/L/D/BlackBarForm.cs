@@ -28,6 +28,8 @@ namespace TOMBRAIDER_O.L.D
         [DllImport("user32.dll")] private static extern bool SetWindowPos(nint hWnd, nint hWndAfter, int x, int y, int cx, int cy, uint flags);
         [DllImport("user32.dll")] private static extern bool GetWindowRect(nint hWnd, out RECT r);
         [DllImport("user32.dll")] private static extern int GetSystemMetrics(int nIndex);
+        [DllImport("user32.dll")] private static extern bool SetLayeredWindowAttributes(nint hWnd, uint crKey, byte bAlpha, uint dwFlags);
+        private const uint LWA_ALPHA = 0x00000002;
         /// <summary>
         /// Minus one is the special insert-after value for the topmost band.
         /// </summary>
@@ -70,20 +72,21 @@ namespace TOMBRAIDER_O.L.D
                 int physW = GetSystemMetrics(SM_CXSCREEN);
                 int physH = GetSystemMetrics(SM_CYSCREEN);
                 // When the process is not DPI-aware, Bounds reports scaled sizes while
-                // GetSystemMetrics reports physical pixels, so the ratio converts logical to
-                // physical; e.g. 2560 physical over 1280 logical gives 2.0. A zero dimension falls
-                // back to 1 to avoid dividing by zero.
-                float scaleX = targetScreen.Bounds.Width  > 0 ? (float)physW / targetScreen.Bounds.Width  : 1f;
-                float scaleY = targetScreen.Bounds.Height > 0 ? (float)physH / targetScreen.Bounds.Height : 1f;
+                // GetSystemMetrics reports the primary screen in physical pixels, so the ratio
+                // against the primary screen's Bounds converts logical to physical; e.g. 2560
+                // physical over 1280 logical gives 2.0. A zero dimension falls back to 1 to avoid
+                // dividing by zero.
+                var primaryBounds = Screen.PrimaryScreen!.Bounds;
+                float scaleX = primaryBounds.Width  > 0 ? (float)physW / primaryBounds.Width  : 1f;
+                float scaleY = primaryBounds.Height > 0 ? (float)physH / primaryBounds.Height : 1f;
 
                 // A logical height of 40 at scale 1.5 becomes a 60-pixel bar.
                 int physBarH  = (int)Math.Round(barHeightLogical * scaleY);
                 int physScrW  = (int)Math.Round(targetScreen.Bounds.Width  * scaleX);
                 int physLeft  = (int)Math.Round(targetScreen.Bounds.Left   * scaleX);
-                // The Y offset uses the primary-screen height from GetSystemMetrics, so the bar
-                // sits at the bottom of that height even when the target screen is another
-                // monitor.
-                int physBarY  = physH - physBarH; // en bas
+                // The Y offset is the bottom of the target screen, so the bar sits on the monitor
+                // the game occupies.
+                int physBarY  = (int)Math.Round(targetScreen.Bounds.Bottom * scaleY) - physBarH; // en bas
 
                 Bounds = new Rectangle(physLeft, physBarY, physScrW, physBarH);
                 Trace.WriteLine($"BlackBarForm: barre positionnee x={physLeft} y={physBarY} w={physScrW} h={physBarH} (ecran={targetScreen.DeviceName}, scale={scaleX:F2}x{scaleY:F2})");
@@ -105,6 +108,8 @@ namespace TOMBRAIDER_O.L.D
 
             // Au moment de OnLoad, le handle est cree. On pousse la fenetre en
             // HWND_TOPMOST via P/Invoke avec le bon handle direct.
+            // A layered window stays invisible until its alpha is set: opaque here.
+            SetLayeredWindowAttributes(Handle, 0, 255, LWA_ALPHA);
             SetWindowPos(Handle, HWND_TOPMOST, Left, Top, Width, Height,
                          SWP_NOACTIVATE | SWP_SHOWWINDOW);
 
@@ -120,7 +125,7 @@ namespace TOMBRAIDER_O.L.D
                     if (_gamePid <= 0) return;
                     // GetProcessById throws ArgumentException once the process is gone, which the
                     // catch below treats like an exit.
-                    var proc = Process.GetProcessById(_gamePid);
+                    using var proc = Process.GetProcessById(_gamePid);
                     if (proc == null || proc.HasExited)
                     {
                         Trace.WriteLine("BlackBarForm: watchdog - TOMB4 termine, fermeture barre.");
@@ -186,7 +191,8 @@ namespace TOMBRAIDER_O.L.D
                 // These styles take effect only at handle creation, so they belong here rather
                 // than being set later.
                 cp.ExStyle |= 0x00000080;  // WS_EX_TOOLWINDOW : absente de Alt+Tab
-                // WS_EX_TRANSPARENT lets mouse clicks reach the game window beneath.
+                // WS_EX_TRANSPARENT on a layered window lets mouse clicks reach the game window beneath.
+                cp.ExStyle |= 0x00080000;  // WS_EX_LAYERED
                 cp.ExStyle |= 0x00000020;  // WS_EX_TRANSPARENT : le clic traverse
                 // WS_EX_NOACTIVATE : ne pas voler le focus au jeu
                 cp.ExStyle |= 0x08000000;  // WS_EX_NOACTIVATE

@@ -76,9 +76,9 @@ namespace TOMBRAIDER_O.L.D
             if (message == null) message = string.Empty;
             lock (_lock)
             {
-                // WriteLine always adds its own prefix, even after a Write opened a line, so
-                // mixing the two puts two prefixes on one line.
-                _writer.WriteLine(Prefix + message);
+                // WriteLine adds a prefix only when no Write has opened the line, so a header
+                // written by Write and its message share one prefix.
+                _writer.WriteLine((_lineStarted ? string.Empty : Prefix) + message);
                 _lineStarted = false;
             }
         }

@@ -1032,8 +1032,8 @@ namespace TOMBRAIDER_O.L.D
                     TopMost = enable;
                     // Setting TopMost alone may not reorder a window that is already shown, so
                     // SetWindowPos applies the z-order at once. SWP_SHOWWINDOW also makes the form
-                    // visible.
-                    SetWindowPos(Handle, enable ? HWND_TOPMOST : HWND_NOTTOPMOST, 0, 0, 0, 0, SWP_NOSIZE | SWP_NOMOVE | SWP_SHOWWINDOW);
+                    // visible when it is raised; lowering leaves a hidden form hidden.
+                    SetWindowPos(Handle, enable ? HWND_TOPMOST : HWND_NOTTOPMOST, 0, 0, 0, 0, SWP_NOSIZE | SWP_NOMOVE | (enable ? SWP_SHOWWINDOW : 0));
                     Trace.WriteLine($"MainWindow: wrapper TopMost={enable}.");
                 }
                 catch (Exception ex)
@@ -1096,7 +1096,7 @@ namespace TOMBRAIDER_O.L.D
                     {
                         try
                         {
-                            var p = Process.GetProcessById((int)pid);
+                            using var p = Process.GetProcessById((int)pid);
                             // Only the first 12 module names are logged, to keep the trace line
                             // short. Reading the modules of a process with a different bitness or
                             // elevation throws, and that is caught below.
@@ -1278,18 +1278,19 @@ namespace TOMBRAIDER_O.L.D
         }
 
         /// <summary>
-        /// Find the first top-level window owned by the given process.
+        /// Find the first visible top-level window owned by the given process.
         /// </summary>
         private IntPtr TrouverFenetreParProcess(int pid)
         {
             IntPtr fenetreTrouvee = IntPtr.Zero;
 
-            // The first window of the PID wins, in enumeration order, whether or not it is
-            // visible. The callback returns false once a window is found, which stops EnumWindows.
+            // The first visible window of the PID wins, in enumeration order, so a hidden helper
+            // window is passed over. The callback returns false once a window is found, which
+            // stops EnumWindows.
             EnumWindows((hWnd, lParam) =>
             {
                 GetWindowThreadProcessId(hWnd, out uint procId);
-                if ((int)procId == pid)
+                if ((int)procId == pid && IsWindowVisible(hWnd))
                 {
                     fenetreTrouvee = hWnd;
                     return false;
@@ -2097,19 +2098,19 @@ namespace TOMBRAIDER_O.L.D
 
                 // Attach thread input if needed to ensure activation works reliably
                 var fgWnd = GetForegroundWindow();
-                GetWindowThreadProcessId(fgWnd, out uint fgProc);
-                GetWindowThreadProcessId(hWnd, out uint targetProc);
+                uint fgThread = GetWindowThreadProcessId(fgWnd, out _);
+                uint targetThread = GetWindowThreadProcessId(hWnd, out _);
                 uint curThread = GetCurrentThreadId();
                 // Attaching to the foreground window's input lets SetForegroundWindow succeed when
-                // the system would otherwise refuse to switch. The variables named ...Proc hold
-                // the thread ids returned by GetWindowThreadProcessId.
-                if (fgProc != targetProc)
+                // the system would otherwise refuse to switch. GetWindowThreadProcessId returns the
+                // thread id that AttachThreadInput takes.
+                if (fgThread != targetThread)
                 {
-                    AttachThreadInput(fgProc, targetProc, true);
+                    AttachThreadInput(fgThread, targetThread, true);
                     SetForegroundWindow(hWnd);
                     // The input attach is undone right after the second SetForegroundWindow, so
                     // the two queues stay joined only briefly.
-                    AttachThreadInput(fgProc, targetProc, false);
+                    AttachThreadInput(fgThread, targetThread, false);
                 }
             }
             catch (Exception ex)

@@ -197,7 +197,7 @@ namespace TOMBRAIDER_O.L.D
         {
             try
             {
-                var enumerator = new MMDeviceEnumerator();
+                using var enumerator = new MMDeviceEnumerator();
                 // Render + Multimedia selects the default playback device, which is the one
                 // sessions are listed from.
                 return enumerator.GetDefaultAudioEndpoint(DataFlow.Render, Role.Multimedia);
@@ -218,10 +218,13 @@ namespace TOMBRAIDER_O.L.D
                 try { proc = Process.GetProcessById((int)pid); } catch (ArgumentException) { proc = null; }
                 // HasExited can throw for processes this one may not inspect; the outer catch then
                 // keeps the PID tracked.
-                if (proc == null || proc.HasExited)
+                using (proc)
                 {
-                    // process is dead — remove from muted list
-                    _mutedPids.TryRemove(pid, out _);
+                    if (proc == null || proc.HasExited)
+                    {
+                        // process is dead — remove from muted list
+                        _mutedPids.TryRemove(pid, out _);
+                    }
                 }
             }
             catch
