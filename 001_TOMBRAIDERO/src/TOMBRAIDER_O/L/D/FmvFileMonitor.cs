@@ -47,7 +47,7 @@ namespace TOMBRAIDER_O.L.D
                 // Each Start gets a fresh GUID-suffixed name so the new kernel session never
                 // collides with a leftover one. Stop still finds every such session by the shared
                 // prefix.
-                _sessionInstanceName = $"{_traceSessionName}_{Guid.NewGuid():N}";
+                _sessionInstanceName = $"{_traceSessionPrefix}_{Guid.NewGuid():N}";
             }
 
             // Determine game root. Prefer the caller-provided override (so we
@@ -396,7 +396,7 @@ namespace TOMBRAIDER_O.L.D
                                 if (string.IsNullOrEmpty(n)) continue;
 
                                 // If the name contains our prefix, ask TraceEvent to stop whichever session that is.
-                                if (n.IndexOf(_traceSessionName, StringComparison.OrdinalIgnoreCase) >= 0)
+                                if (n.IndexOf(_traceSessionPrefix, StringComparison.OrdinalIgnoreCase) >= 0)
                                 {
                                     // Names can repeat in the active list. Each one is stopped
                                     // only once.
@@ -791,7 +791,7 @@ namespace TOMBRAIDER_O.L.D
         /// This is the prefix shared by every session name. Stop matches on it as a substring,
         /// ignoring case.
         /// </summary>
-        private readonly string _traceSessionName = "TombRaiderFmvSession";
+        private readonly string _traceSessionPrefix = "TombRaiderFmvSession";
         private string _sessionInstanceName = null;
         private Task _processingTask;
         private CancellationTokenSource _processingCts;

@@ -272,7 +272,7 @@ namespace TOMBRAIDER_O.L.D
             WindowState = FormWindowState.Maximized;
             BackColor = System.Drawing.Color.Black;
 
-            Load += Form1_Load;
+            Load += MainWindow_Load;
 
             Shown += MainWindow_Shown;
         }
@@ -446,7 +446,7 @@ namespace TOMBRAIDER_O.L.D
             base.OnFormClosed(e);
         }
 
-        private void Form1_Load(object? sender, EventArgs e)
+        private void MainWindow_Load(object? sender, EventArgs e)
         {
             // Mono raises Load again when ShowInTaskbar recreates the handle: the game starts once.
             if (jeu != null) return;
@@ -494,7 +494,7 @@ namespace TOMBRAIDER_O.L.D
                 });
                 return;
             }
-            Trace.WriteLine($"Form1_Load: game executable found at '{exePath}'.");
+            Trace.WriteLine($"MainWindow_Load: game executable found at '{exePath}'.");
             // Determine working directory robustly: use the folder that actually contains the executable.
             var workingDir = Path.GetDirectoryName(exePath) ?? Application.StartupPath;
             jeu = new Process
@@ -921,7 +921,7 @@ namespace TOMBRAIDER_O.L.D
                     // Native window surveillance for FMV / Video windows is opt-in
                     if (_enableNativeFmvHandling)
                     {
-                        SurveillerTodasLesFenetres();
+                        SurveillerToutesLesFenetres();
                     }
                 }
                 catch (Exception exWin)
@@ -1171,10 +1171,10 @@ namespace TOMBRAIDER_O.L.D
             // The method returns the chosen handle or IntPtr.Zero. Zero means either a timeout or
             // an exited process, and callers check HasExited themselves to tell the two apart.
             IntPtr result = IntPtr.Zero;
-            var sw = 0;
+            var elapsedMs = 0;
             List<Candidate> candidates = new List<Candidate>(4);
 
-            while (sw < timeoutMs)
+            while (elapsedMs < timeoutMs)
             {
                 // Ensure process still alive
                 try
@@ -1270,7 +1270,7 @@ namespace TOMBRAIDER_O.L.D
                 // EnumWindows and in the HasExited check is not counted, so the real wait can
                 // exceed timeoutMs. With timeoutMs 20000, up to 80 polls run.
                 Thread.Sleep(250);
-                sw = sw + 250;
+                elapsedMs = elapsedMs + 250;
             }
 
             Trace.WriteLine("AttendreFenetreDuJeu: timeout, no suitable window found");
@@ -1337,7 +1337,7 @@ namespace TOMBRAIDER_O.L.D
         /// <summary>
         /// Start background monitoring to detect fullscreen videos (FMV) in any window.
         /// </summary>
-        private void SurveillerTodasLesFenetres()
+        private void SurveillerToutesLesFenetres()
         {
             // fmvsActives and muteRefCount are used only inside the single polling task, so they
             // need no locking.
@@ -1389,9 +1389,9 @@ namespace TOMBRAIDER_O.L.D
                         return true;
 
                     bool isActiveMovieTitle = !string.IsNullOrEmpty(title) && title.IndexOf("ActiveMovie", StringComparison.OrdinalIgnoreCase) >= 0;
-                    bool isMiwnOrClass = !string.IsNullOrEmpty(cls) && (cls.IndexOf("MCIWndClass", StringComparison.OrdinalIgnoreCase) >= 0 || cls.IndexOf("ActiveMovie", StringComparison.OrdinalIgnoreCase) >= 0);
+                    bool isMovieClass = !string.IsNullOrEmpty(cls) && (cls.IndexOf("MCIWndClass", StringComparison.OrdinalIgnoreCase) >= 0 || cls.IndexOf("ActiveMovie", StringComparison.OrdinalIgnoreCase) >= 0);
 
-                    if (isActiveMovieTitle || isMiwnOrClass)
+                    if (isActiveMovieTitle || isMovieClass)
                     {
                         // A window already in the set is not handled again on later polls, so
                         // styling, cursor hiding and muting happen once per movie window.
@@ -1542,11 +1542,11 @@ namespace TOMBRAIDER_O.L.D
                                 // Unmute target PID with reference counting
                                 try
                                 {
-                                    GetWindowThreadProcessId(hWnd, out uint pidTofinish);
+                                    GetWindowThreadProcessId(hWnd, out uint pidToFinish);
                                     // PID lookup uses the ending window. If that window is already
                                     // gone, the lookup gives 0, the count is left as it was, and
                                     // the mute is not undone here.
-                                    if (pidTofinish != 0 && muteRefCount.TryGetValue(pidTofinish, out int cnt))
+                                    if (pidToFinish != 0 && muteRefCount.TryGetValue(pidToFinish, out int cnt))
                                     {
                                         // The count never drops below zero. When it reaches zero
                                         // the entry is removed, so a later movie from the same PID
@@ -1555,21 +1555,21 @@ namespace TOMBRAIDER_O.L.D
                                         if (cnt == 0)
                                         {
                                             // Remove RefCount entry, create child task to resume game after media exit
-                                            muteRefCount.Remove(pidTofinish);
+                                            muteRefCount.Remove(pidToFinish);
                                             try
                                             {
                                                 // The media process stays muted until it exits. That
                                                 // happens in the suspend task, not here.
-                                                StartSuspendGameUntilProcessExit(pidTofinish);
+                                                StartSuspendGameUntilProcessExit(pidToFinish);
                                             }
                                             catch (Exception exRes)
                                             {
-                                                Trace.WriteLine($"Failed to start suspend-wait task for PID {pidTofinish}: {exRes}");
+                                                Trace.WriteLine($"Failed to start suspend-wait task for PID {pidToFinish}: {exRes}");
                                             }
                                         }
                                         else
                                         {
-                                            muteRefCount[pidTofinish] = cnt;
+                                            muteRefCount[pidToFinish] = cnt;
                                         }
                                     }
                                 }
@@ -1597,7 +1597,7 @@ namespace TOMBRAIDER_O.L.D
                         }
                         catch (Exception exEnum)
                         {
-                            Trace.WriteLine($"SurveillerTodasLesFenetres loop: {exEnum}");
+                            Trace.WriteLine($"SurveillerToutesLesFenetres loop: {exEnum}");
                         }
 
                         try
@@ -1616,7 +1616,7 @@ namespace TOMBRAIDER_O.L.D
                 catch (TaskCanceledException) { }
                 catch (Exception exOuter)
                 {
-                    Trace.WriteLine($"SurveillerTodasLesFenetres outer exception: {exOuter}");
+                    Trace.WriteLine($"SurveillerToutesLesFenetres outer exception: {exOuter}");
                 }
                 finally
                 {
@@ -1633,7 +1633,7 @@ namespace TOMBRAIDER_O.L.D
                             }
                             catch (Exception exUnmute)
                             {
-                                Trace.WriteLine($"SurveillerTodasLesFenetres cleanup unmute failed for PID {kv.Key}: {exUnmute}");
+                                Trace.WriteLine($"SurveillerToutesLesFenetres cleanup unmute failed for PID {kv.Key}: {exUnmute}");
                             }
                         }
                     }

@@ -255,8 +255,8 @@ namespace TOMBRAIDER_O.L.D
                                 string display = "(no display)";
                                 try { display = s.DisplayName ?? display; } catch { }
 
-                                string deviceId = null;
-                                try { deviceId = s.GetSessionInstanceIdentifier; } catch { }
+                                string sessionInstanceId = null;
+                                try { sessionInstanceId = s.GetSessionInstanceIdentifier; } catch { }
 
                                 string stateString = null;
                                 try { stateString = s.State.ToString(); } catch { }
