@@ -370,17 +370,15 @@ namespace TOMBRAIDER_O.L.D
                 // 1920x1080 at origin 0,0 gives 960,540.
                 int centerX = bounds.Left + bounds.Width / 2;
                 int centerY = bounds.Top + bounds.Height / 2;
-                int targetX = centerX;
-                int targetY = centerY;
                 try
                 {
-                    Cursor.Position = new System.Drawing.Point(targetX, targetY);
+                    Cursor.Position = new System.Drawing.Point(centerX, centerY);
                 }
                 catch (Exception ex)
                 {
                     Trace.WriteLine($"CenterMouseOnPrimaryScreen set position failed: {ex}");
                 }
-                Trace.WriteLine($"MainWindow: cursor centered to ({targetX},{targetY}).");
+                Trace.WriteLine($"MainWindow: cursor centered to ({centerX},{centerY}).");
 
                 // Cursor.Show is posted, so it runs after OnLoad has applied the transparent
                 // cursor. The system cursor stays visible, but the form draws it with no pixels.
@@ -1065,7 +1063,7 @@ namespace TOMBRAIDER_O.L.D
                 {
                     // The style is read as a pointer-sized value and widened to long, so the full
                     // 64-bit value is printed on x64.
-                    style = ((IntPtr)GetWindowLongPtrCompat(hWnd, GWL_STYLE)).ToInt64();
+                    style = GetWindowLongPtrCompat(hWnd, GWL_STYLE).ToInt64();
                 }
                 catch (Exception ex)
                 {
@@ -1582,9 +1580,6 @@ namespace TOMBRAIDER_O.L.D
                     return true;
                 };
 
-
-                EnumWindowsProc localCallback = enumCallback;
-
                 try
                 {
                     while (!token.IsCancellationRequested)
@@ -1593,7 +1588,7 @@ namespace TOMBRAIDER_O.L.D
                         {
                             // The delegate is kept in a local for the whole loop, so it stays
                             // alive during each native enumeration.
-                            EnumWindows(localCallback, IntPtr.Zero);
+                            EnumWindows(enumCallback, IntPtr.Zero);
                         }
                         catch (Exception exEnum)
                         {
@@ -2050,7 +2045,7 @@ namespace TOMBRAIDER_O.L.D
         {
             // The dictionary is used as a set, and the byte value is never read. A duplicate
             // TryAdd simply returns false.
-            try { _mutedPids.TryAdd(pid, (byte)0); } catch { }
+            try { _mutedPids.TryAdd(pid, 0); } catch { }
         }
 
         private void MarkPidUnmuted(uint pid)
@@ -2124,17 +2119,14 @@ namespace TOMBRAIDER_O.L.D
         {
             if (IntPtr.Size == 8)
             {
-                // compute in ulong to avoid overflow then cast to long for IntPtr
-                ulong u = (ulong)value;
-                long l = unchecked((long)u);
-                return new IntPtr(l);
+                // A uint always fits in a long, so the value keeps its bits unchanged.
+                return new IntPtr((long)value);
             }
             else
             {
                 // On x86 the bits are reinterpreted as they are, so a value with the popup bit set
                 // becomes a negative int.
-                int i = unchecked((int)value);
-                return new IntPtr(i);
+                return new IntPtr(unchecked((int)value));
             }
         }
 
@@ -2193,7 +2185,7 @@ namespace TOMBRAIDER_O.L.D
                     if (_fallbackStyleByPid.TryRemove(pid, out var fb))
                     {
                         origPtr = fb;
-                        uint fbVal = (uint)(UIntPtr.Size == 8 ? unchecked((uint)fb.ToInt64()) : unchecked((uint)fb.ToInt32()));
+                        uint fbVal = UIntPtr.Size == 8 ? unchecked((uint)fb.ToInt64()) : unchecked((uint)fb.ToInt32());
                         Trace.WriteLine($"RestoreOriginalStyleForPid: using fallback-only for PID {pid}: 0x{fbVal:X8}");
                     }
                     else
@@ -2215,7 +2207,7 @@ namespace TOMBRAIDER_O.L.D
 
                 // Decide candidate to restore (uint for flag test, IntPtr for final Set)
                 uint oldStyle = IntPtr.Size == 8 ? unchecked((uint)origPtr.ToInt64()) : unchecked((uint)origPtr.ToInt32());
-                const uint decoratedHint = (uint)WS_OVERLAPPEDWINDOW;
+                const uint decoratedHint = WS_OVERLAPPEDWINDOW;
                 // The same test as when saving decides whether to restore. When it matches, the
                 // stored fallback is preferred, and without one the overlapped bits are ORed in
                 // directly.
@@ -2313,8 +2305,7 @@ namespace TOMBRAIDER_O.L.D
             }
             else
             {
-                int v = GetWindowLong(hWnd, nIndex);
-                return new IntPtr(v);
+                return new IntPtr(GetWindowLong(hWnd, nIndex));
             }
         }
 
@@ -2328,9 +2319,7 @@ namespace TOMBRAIDER_O.L.D
             {
                 // ToInt32 throws on a 64-bit value, but on this branch IntPtr is 32 bits, so the
                 // call always fits.
-                int val = dwNewLong.ToInt32();
-                int res = SetWindowLong(hWnd, nIndex, val);
-                return new IntPtr(res);
+                return new IntPtr(SetWindowLong(hWnd, nIndex, dwNewLong.ToInt32()));
             }
         }
 

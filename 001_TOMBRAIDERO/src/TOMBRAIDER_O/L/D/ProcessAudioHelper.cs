@@ -69,7 +69,7 @@ namespace TOMBRAIDER_O.L.D
                                 uint sessionPid = 0;
                                 // A session whose PID can't be read becomes 0, which never equals
                                 // a non-zero pid, so it is skipped.
-                                try { sessionPid = (uint)s.GetProcessID; } catch { sessionPid = 0; }
+                                try { sessionPid = s.GetProcessID; } catch { sessionPid = 0; }
 
                                 if (sessionPid != pid) continue;
 
@@ -250,7 +250,7 @@ namespace TOMBRAIDER_O.L.D
                             using (var s = sessions[i])
                             {
                                 uint sessionPid = 0;
-                                try { sessionPid = (uint)s.GetProcessID; } catch { sessionPid = 0; }
+                                try { sessionPid = s.GetProcessID; } catch { sessionPid = 0; }
 
                                 string display = "(no display)";
                                 try { display = s.DisplayName ?? display; } catch { }
