@@ -3,9 +3,6 @@ using System.IO;
 using System.Windows.Forms;
 using System.Security.Principal;
 using System.Diagnostics;
-using System.Net.Http;
-using System.Collections.Concurrent;
-using TOMBRAIDER_O.L.D.Properties;
 
 namespace TOMBRAIDER_O.L.D
 {
