@@ -6,8 +6,8 @@ dotnet build TOMBRAIDERO.slnx -c Release -v q -nologo
 
 rm -rf game
 mkdir -p game/FMVs game/engine/FMVs
-cp 001_TOMBRAIDERO/bin/Release/net48/*.exe 001_TOMBRAIDERO/bin/Release/net48/*.dll 001_TOMBRAIDERO/bin/Release/net48/*.config game/
-cp 002_part/bin/Release/net48/Setup.exe game/
+cp TOMBRAIDER_O.L.D/bin/Release/net48/*.exe TOMBRAIDER_O.L.D/bin/Release/net48/*.dll TOMBRAIDER_O.L.D/bin/Release/net48/*.config game/
+cp Setup/bin/Release/net48/Setup.exe game/
 # Win32 stand-in: Mono finds "user32.dll" and "kernel32.dll" as lib<name>.so beside the exe.
 gcc -shared -fPIC -O2 -Wall -o game/libuser32.so stubs/win32/win32.c -lX11 -lXRes -lXfixes -lpthread
 cp game/libuser32.so game/libkernel32.so
